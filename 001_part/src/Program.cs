@@ -14,7 +14,7 @@ internal static class GartaTro
         string mode = args.Length == 1 ? args[0] : "";
         try
         {
-            Velopack.VelopackApp.Build().Run();
+            Velopack.VelopackApp.Build().SetAutoApplyOnStartup(false).Run();
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             Current = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             Root = Directory.GetParent(Current).FullName;
@@ -135,7 +135,7 @@ internal static class GartaTro
         bool valid = Directory.Exists(root) && (File.Exists(Path.Combine(root, "config", "installation-complete.json")) || File.Exists(Path.Combine(root, "config", "schema-version.json")) || File.Exists(Path.Combine(root, "private", "runtime-admin.json")));
         if (!valid) throw new InvalidOperationException("DataRoot marker is missing.");
         PersistPointers(root);
-        if (Shared.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Backup destination is inside DataRoot.");
+        if (Shared.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Backup destination is inside DataRoot.");
         return root;
     }
 
@@ -170,7 +170,7 @@ internal static class GartaTro
         Directory.CreateDirectory(target);
         foreach (string file in files)
         {
-            string relative = file.Substring(source.TrimEnd('\\').Length).TrimStart('\\');
+            string relative = file.Substring(source.TrimEnd(Path.DirectorySeparatorChar).Length).TrimStart(Path.DirectorySeparatorChar);
             string destination = Path.Combine(target, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(destination));
             File.Copy(file, destination, false);
@@ -206,7 +206,7 @@ internal static class GartaTro
                 try
                 {
                     string path = process.MainModule.FileName;
-                    if (path.StartsWith(Current + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+                    if (path.StartsWith(Current + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
                 }
                 catch { }
                 finally { process.Dispose(); }

@@ -23,7 +23,7 @@ internal static class SolbetecManagedEntry {
     }
 
     private static int Main(string[] args) {
-        VelopackApp.Build().Run();
+        VelopackApp.Build().SetAutoApplyOnStartup(false).Run();
         try {
             string current = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(
                 Path.DirectorySeparatorChar
